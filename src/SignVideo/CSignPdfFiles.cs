@@ -31,7 +31,7 @@ namespace SignVideo
 
             //  OPEN  keystore and name de privateKey
             FileStream fos = new FileStream(strPathFilePfx, FileMode.Open);
-            Pkcs12Store pk12 = new Pkcs12Store(fos, strPassword.ToCharArray());
+            Pkcs12Store pk12 = new Pkcs12StoreBuilder().Build(); pk12.Load(fos, strPassword.ToCharArray());
             string alias = null;
             // Only the first alias holding a private key is used. If none qualifies, alias stays
             // null and GetKey below throws.
@@ -197,7 +197,7 @@ namespace SignVideo
 
             //  OPEN  keystore and name de privateKey
             FileStream fos = new FileStream(strPathFilePfx, FileMode.Open);
-            Pkcs12Store pk12 = new Pkcs12Store(fos, strPassword.ToCharArray());
+            Pkcs12Store pk12 = new Pkcs12StoreBuilder().Build(); pk12.Load(fos, strPassword.ToCharArray());
             string alias = null;
             foreach (string aliasT in pk12.Aliases)
             {
@@ -363,7 +363,7 @@ namespace SignVideo
 
             //  OPEN  keystore and name de privateKey
             FileStream fos = new FileStream(strPathFilePfx, FileMode.Open);
-            Pkcs12Store pk12 = new Pkcs12Store(fos, strPassword.ToCharArray());
+            Pkcs12Store pk12 = new Pkcs12StoreBuilder().Build(); pk12.Load(fos, strPassword.ToCharArray());
             string alias = null;
             foreach (string aliasT in pk12.Aliases)
             {

@@ -656,7 +656,7 @@ namespace SignVideo
 		ArrayList m_signers = new ArrayList();
 		m_signers.Add(m_signer2);
 
-		SignerInformationStore signerStoreNew = new SignerInformationStore(m_signers);
+		SignerInformationStore signerStoreNew = new SignerInformationStore(m_signer2);
 
 		//Create the Signature with timestamp
 		CmsSignedData m_cms2 = CmsSignedData.ReplaceSigners(m_cms, signerStoreNew);
@@ -685,7 +685,7 @@ namespace SignVideo
             // The token must decode as an ASN.1 sequence; anything else throws here and fails the
             // signing.
             Asn1Sequence tspSequence = (Asn1Sequence)tempstream.ReadObject();
-            v.Add(new DerSet(tspSequence));
+            v.Add(new DerSet((Asn1Encodable)tspSequence));
             unauthAttrs.Add(new DerSequence(v));
             return unauthAttrs;
         }

@@ -46,7 +46,7 @@ namespace SignVideo
 				listBouncy.Add(bouncyCert);
 			}
 			AcroFields fields=new PdfReader(strSource).AcroFields;
-			List<string> names=fields.GetSignatureNames();
+			IList<string> names=fields.GetSignatureNames();
 			RetVerify[] arrVerify=new RetVerify[names.Count];
 			strRet="INFORME DE: ";
 			strRet+=Path.GetFileName(strSource);
@@ -204,7 +204,7 @@ namespace SignVideo
 				listBouncy.Add(bouncyCert);
 			}
 			AcroFields fields=new PdfReader(strSource).AcroFields;
-			List<string> names=fields.GetSignatureNames();
+			IList<string> names=fields.GetSignatureNames();
 			RetVerify[] arrVerify=new RetVerify[names.Count];
 			strRet="INFORME DE: ";
 			strRet+=Path.GetFileName(strSource);
@@ -324,6 +324,7 @@ namespace SignVideo
 					Revocado valCert=new Revocado(); 
 					objVerify.EstadoRevocacion=valCert.ValidarCerAFirma(Convert.ToBase64String(pk.SigningCertificate.GetEncoded()),ref objVerify.DesripRevocacion);					
 				}
+				objVerify.EstadoRevocacion=new Revocado().OCSP_validation(pk.SigningCertificate,strOcspUrl,out objVerify.DesripRevocacion);
 
 				arrVerify[t]=objVerify;
 				t++;
@@ -558,6 +559,7 @@ namespace SignVideo
 					Revocado valCert=new Revocado(); 
 					objVerify.EstadoRevocacion=valCert.ValidarCerAFirma(Convert.ToBase64String(pk.SigningCertificate.GetEncoded()),ref objVerify.DesripRevocacion);					
 				}
+				objVerify.EstadoRevocacion=new Revocado().OCSP_validation(pk.SigningCertificate,strOcspUrl,out objVerify.DesripRevocacion);
 
 				strRet+="        Entidad CA: ";				
 				strRet+=issuer;				

@@ -342,7 +342,7 @@ namespace SignVideo
                     }
 
                     string ret = signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Format(false);
-                    X509Certificate CertificadoTSA = new X509Certificate(signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData);
+                    X509Certificate CertificadoTSA = certTime;
 
                 }
             }
@@ -381,7 +381,7 @@ namespace SignVideo
             RetVerify objRet = new RetVerify();
             FileStream objfileR = null;
             FileStream objfileR2 = null;
-            string pathDir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+            string pathDir = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             string strFilePathTrustedListp7c = pathDir + @"\TrustList.dat";
 
             if (!File.Exists(strFilePathTrustedListp7c))
@@ -446,7 +446,7 @@ namespace SignVideo
             FileStream objfileRFirstSign = null;
             int lenFirst = 0;
             Byte[] bytFirstSign;
-            string pathDir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+            string pathDir = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             string strFilePathTrustedListp7c = pathDir + @"\TrustList.dat";
 
             if (!File.Exists(strFilePathTrustedListp7c))
@@ -516,7 +516,7 @@ namespace SignVideo
                     objfileRFirstSign = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
                     objfileRFirstSign.Read(bytVideoAndSign, len2, lenFirst);
                     strRet = strRet + "\r\n\r\n";
-                    objRet[1] = VerifySign(bytVideoAndSign, bytSign, bWithSara, ref strRet);
+                    objRet[1] = VerifySignOCSP(bytVideoAndSign, bytSign, strOcspUrl, bWithSara, ref strRet);
 
                 }
                 catch (Exception e)
@@ -648,7 +648,7 @@ namespace SignVideo
                     }
 
                     string ret = signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Format(false);
-                    X509Certificate CertificadoTSA = new X509Certificate(signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData);
+                    X509Certificate CertificadoTSA = certTime;
 
                 }
             }
@@ -660,6 +660,7 @@ namespace SignVideo
                 Revocado objRev = new Revocado();
                 objRet.EstadoRevocacion = objRev.ValidarCerAFirma(Convert.ToBase64String(cert.GetRawCertData()), ref objRet.DesripRevocacion);
             }
+            objRet.EstadoRevocacion = new Revocado().OCSP_validation(cert, strOcspUrl, out objRet.DesripRevocacion);
 
             strRet = strRet + "      Emisor CA: " + strCA + "\r\n";
             objRet.NameCA = strCA;

@@ -164,7 +164,7 @@ namespace SignVideo
                     var eku = responderCert.GetExtendedKeyUsage();
                     // 1.3.6.1.5.5.7.3.9 is the OCSP-signing purpose; a certificate from the same
                     // CA without it cannot vouch for responses.
-                    if (eku == null || !eku.Contains("1.3.6.1.5.5.7.3.9"))
+                    if (eku == null || !eku.Contains(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.3.6.1.5.5.7.3.9")))
                     {
                         continue;
                     }
