@@ -16,12 +16,12 @@ namespace SignVideo
         {
             X509Store Fichero = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             Fichero.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection CertsFichero = Fichero.Certificates;
+            X509Certificate2Collection CertsFichero = new X509Certificate2Collection(Fichero.Certificates);
             Fichero.Close();
 
             X509Store SubOrdinado = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
             SubOrdinado.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection CertsSubOrdinado = SubOrdinado.Certificates;
+            X509Certificate2Collection CertsSubOrdinado = new X509Certificate2Collection(SubOrdinado.Certificates);
             SubOrdinado.Close();
 
             string[] Issuer = GetCA(Cert.IssuerDN.ToString());

@@ -67,6 +67,8 @@ namespace SignVideo
             System.IO.Stream respStream = httpResp.GetResponseStream();
 
             OcspResp ocspResp = new OcspResp(new System.IO.BufferedStream(respStream));
+            // Sin cerrarla, la conexión sigue ocupada y a partir de la tercera consulta no queda ninguna libre.
+            httpResp.Close();
             // Any non-successful responder status, such as malformed request or try later, falls
             // through to Invalid.
             if (ocspResp.Status == OcspRespStatus.Successful)

@@ -70,9 +70,10 @@ namespace SignVideo.Tests
                 + " --AFirmaPassword " + xmlConf.SelectSingleNode("/config/CONTRASENA").InnerText
                 + " --CertOut \"" + Path.GetFullPath(xmlConf.SelectSingleNode("/config/RUTA_CERTIFICADO_AFIRMA").InnerText) + "\""
                 + " --Ca \"" + Pki.Path("ca.pem") + "\" --Index \"" + Pki.Path("index.txt") + "\"");
-            Start("openssl", "ocsp -ignore_err -port 18888 -index index.txt -CA ca.pem -rsigner ca.pem -rkey ca.key");
-            Start("openssl", "ocsp -ignore_err -port 18889 -index index.txt -CA ca.pem -rsigner falso.pem -rkey falso.key");
-            foreach (int iPort in new[] { 18318, int.Parse(strAFirma.Split(':')[1]), 18888, 18889 })
+            Start("openssl", "ocsp -ignore_err -port 18888 -index index.txt -CA ca.pem -rsigner ca.pem -rkey ca.key", "ACCEPT");
+            Start("openssl", "ocsp -ignore_err -port 18889 -index index.txt -CA ca.pem -rsigner falso.pem -rkey falso.key", "ACCEPT");
+            // OpenSSL's responder says when it listens; a bare connection to it would stall it.
+            foreach (int iPort in new[] { 18318, int.Parse(strAFirma.Split(':')[1]) })
             {
                 WaitPort(iPort);
             }
@@ -88,15 +89,27 @@ namespace SignVideo.Tests
             return strDir;
         }
 
-        private void Start(string file, string args)
+        private void Start(string file, string args, string strReady = null)
         {
+            ManualResetEvent objReady = new ManualResetEvent(false);
             ProcessStartInfo objInfo = new ProcessStartInfo(file, args) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             Process objProc = Process.Start(objInfo);
-            objProc.OutputDataReceived += (s, e) => { };
-            objProc.ErrorDataReceived += (s, e) => { };
+            DataReceivedEventHandler objHandler = (s, e) =>
+            {
+                if (strReady != null && e.Data != null && e.Data.Contains(strReady))
+                {
+                    objReady.Set();
+                }
+            };
+            objProc.OutputDataReceived += objHandler;
+            objProc.ErrorDataReceived += objHandler;
             objProc.BeginOutputReadLine();
             objProc.BeginErrorReadLine();
             lstProcs.Add(objProc);
+            if (strReady != null && !objReady.WaitOne(60000))
+            {
+                throw new TimeoutException(file + " " + args + " never started");
+            }
         }
 
         private static void WaitPort(int port)

@@ -119,7 +119,13 @@ namespace SignVideo.Tests
                 objApp.CryptoDictionary = new PdfSignature(PdfName.ADOBE_PPKLITE, new PdfName("adbe.pkcs7.detached")) { Date = new PdfDate(objApp.SignDate) };
                 objApp.PreClose(new Dictionary<PdfName, int> { { PdfName.CONTENTS, 30002 } });
                 MemoryStream objRange = new MemoryStream();
-                objApp.GetRangeStream().CopyTo(objRange);
+                Stream objData = objApp.GetRangeStream();
+                byte[] bytBuf = new byte[8192];
+                int n;
+                while ((n = objData.Read(bytBuf, 0, bytBuf.Length)) > 0)
+                {
+                    objRange.Write(bytBuf, 0, n);
+                }
                 byte[] bytHash = DigestUtilities.CalculateDigest("SHA256", objRange.ToArray());
                 PdfPKCS7 objSgn = new PdfPKCS7(f.Key, f.Chain, null, "SHA256", false);
                 DateTime dtNow = DateTime.Now;
