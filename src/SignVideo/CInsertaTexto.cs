@@ -24,13 +24,14 @@ namespace SignVideo
             }
             
 
-            string strPath = Path.GetDirectoryName(inFileName);                 // D:\CONSULTA
+            string strPath = Path.GetDirectoryName(Path.GetFullPath(inFileName)); // D:\CONSULTA
             string strFichero = Path.GetFileName(inFileName);                   // ADT_68330E668C6B11DFA32D0BDCD9378D61.pdf
 
             PdfReader reader = null;
             FileStream os = null;
             PdfStamper stamper = null;
             Document docu = null;
+            bool bBorrado = false;
 
             try
             {
@@ -39,6 +40,7 @@ namespace SignVideo
 
                 //  ELIMINAMOS EL DOCUMENTO ESPECIFICADO COMO PARAMETRO
                 File.Delete(inFileName);
+                bBorrado = true;
 
                 // CREAMOS EL PDFREADER APARTIR DE EL DOCUMENTO PDF COPIADO ANTERIORMENTE.
                 reader = new PdfReader(strPath + "\\00" + strFichero);
@@ -85,19 +87,31 @@ namespace SignVideo
                 
                 // CERRAMOS LOS DOCUMENTOS
 
-                if (reader != null) reader.Close();
                 // The stamper must be closed before the stream, so the finished PDF is flushed
-                // into it.
-                if (stamper != null) stamper.Close();
+                // into it, and before the reader, which it still reads from.
+                try
+                {
+                    if (stamper != null) stamper.Close();
+                }
+                catch (Exception ex)
+                {
+                    strRet = "InsertTextOver  -  Error: " + ex.Message;
+                }
+                if (reader != null) reader.Close();
                 if (os != null) os.Close();
                 if (docu != null) docu.Close();
+
+                //  SI HUBO ERROR, RESTAURAMOS EL DOCUMENTO ORIGEN DESDE LA COPIA
+                if (bBorrado && strRet.Length > 0)
+                {
+                    File.Delete(inFileName);
+                    File.Move(strPath + "\\00" + strFichero, inFileName);
+                }
 
                 //  ELIMINAMOS EL DOCUMENTO ORIGEN
                 File.Delete(strPath + "\\00" + strFichero);
             }
 
-                // The temporary copy is deleted in finally even after a failure. If the original
-                // was already deleted and the output was not written, the document is lost.
                 return strRet;
         }
 

@@ -162,12 +162,14 @@ namespace SignVideo
             catch (Exception Err)
             {
                 strRet = " SignPdfPKCS7 - Error:  " + Err.Message;
+                fout.Close();
+                reader.Close();
                 return false;
             }
 
             // The encoded signature must fit the 15000 reserved bytes. This check throws instead
             // of returning false like the other failures.
-            if (estimatedSize + 2 < encodedSignature.Length)
+            if (estimatedSize < encodedSignature.Length)
                 throw new Exception("Not enough space");
             // Zero padding fills the unused part of the reserved Contents space, since its size
             // was fixed at PreClose.
@@ -335,10 +337,12 @@ namespace SignVideo
             catch (Exception Err)
             {
                 strRet = "TsaAndSignPKCS7 - Error: " + Err.Message ;
+                fout.Close();
+                reader.Close();
                 return false;
             }
 
-            if (estimatedSize + 2 < encodedSignature.Length)
+            if (estimatedSize < encodedSignature.Length)
                 throw new Exception("Not enough space");
             byte[] paddedSig = new byte[estimatedSize];
             Array.Copy(encodedSignature, 0, paddedSig, 0, encodedSignature.Length);
@@ -488,10 +492,12 @@ namespace SignVideo
             catch (Exception Err)
             {
                 strRet = "TsaAndSignPKCS7 - Error: " + Err.Message;
+                fout.Close();
+                reader.Close();
                 return false;
             }
 
-            if (estimatedSize + 2 < encodedSignature.Length)
+            if (estimatedSize < encodedSignature.Length)
                 throw new Exception("Not enough space");
             byte[] paddedSig = new byte[estimatedSize];
             Array.Copy(encodedSignature, 0, paddedSig, 0, encodedSignature.Length);

@@ -24,7 +24,7 @@ namespace SignVideo
     class CSignVideoFiles : IDisposable
     {
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern int SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr process, IntPtr minimumWorkingSetSize, IntPtr maximumWorkingSetSize);
 
         /// <summary>
         /// The finalizer also trims memory; Dispose(bool) holds no resources to release.
@@ -141,8 +141,6 @@ namespace SignVideo
             {                
                 //Abrir el fichero original
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
-                //Abrir el fichero destino de la firma
-                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Asigno memoria.
                 int lenPdf = Convert.ToInt32(dataFS.Length);
                 // The whole file is held in memory; Convert.ToInt32 throws OverflowException above
@@ -161,6 +159,8 @@ namespace SignVideo
                 cmsSigner.SignedAttributes.Add(new Pkcs9SigningTime());
                 signedCms.ComputeSignature(cmsSigner);
                 byte[] signBuffer = signedCms.Encode();
+                //Abrir el fichero destino de la firma
+                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Escribo
                 msgFS.Write(signBuffer, 0, signBuffer.Length);
             }
@@ -182,11 +182,23 @@ namespace SignVideo
 
                 // Runs only after both streams are closed and only on success: the signed video
                 // goes into the output folder next to its signature, replacing any file of the
-                // same name there. A failure leaves the video where it was.
+                // same name there; a video already in that folder stays. A failure, of the move
+                // too, leaves the video where it was and returns false.
                 if (bRet)
                 {
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                    try
+                    {
+                        if (!EstaEnSalida(strPathFileToSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                            File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                        }
+                    }
+                    catch (System.Exception ex)
+                    {
+                        strRet = "SignVideoCMS - Error: " + ex.Message;
+                        bRet = false;
+                    }
                 }
             }
             alzheimer();
@@ -292,8 +304,6 @@ namespace SignVideo
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
                 //Abrir el fichero de la primera firma
                 dataSigFS = new FileStream(strFileNameFirstSign, FileMode.Open, FileAccess.Read);
-                //Abrir el fichero destino de la firma
-                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Asigno memoria.
                 int lenPdf = Convert.ToInt32(dataFS.Length);
                 int lenSignature = Convert.ToInt32(dataSigFS.Length);
@@ -311,6 +321,8 @@ namespace SignVideo
                 cmsSigner.SignedAttributes.Add(new Pkcs9SigningTime());
                 signedCms.ComputeSignature(cmsSigner);
                 byte[] signBuffer = signedCms.Encode();
+                //Abrir el fichero destino de la firma
+                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Escribo
                 msgFS.Write(signBuffer, 0, signBuffer.Length);
             }
@@ -335,13 +347,27 @@ namespace SignVideo
                 }
 
                 // On success both the video and the first signature move into the output folder,
-                // so the three files stay together.
+                // so the three files stay together; a file already there stays.
                 if (bRet)
                 {
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
-                    File.Move(strFileNameFirstSign, strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                    try
+                    {
+                        if (!EstaEnSalida(strPathFileToSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                            File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                        }
+                        if (!EstaEnSalida(strFileNameFirstSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                            File.Move(strFileNameFirstSign, strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                        }
+                    }
+                    catch (System.Exception ex)
+                    {
+                        strRet = "SecondSignVideoCMS - Error ( " + ex.Message + " )";
+                        bRet = false;
+                    }
                 }
             }
             alzheimer();
@@ -436,8 +462,6 @@ namespace SignVideo
             {
                 //Abrir el fichero original
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
-                //Abrir el fichero destino de la firma
-                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Asigno memoria.
                 int lenPdf = Convert.ToInt32(dataFS.Length);
                 byte[] msg = new byte[lenPdf];
@@ -445,6 +469,8 @@ namespace SignVideo
                 dataFS.Read(msg, 0, lenPdf);
                 //Firmo
                 byte[] signBuffer = SignMsgSC(strTsaUrl, strTsaUsr, strTsaPass, msg, x509client, true);
+                //Abrir el fichero destino de la firma
+                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Escribo
                 msgFS.Write(signBuffer, 0, signBuffer.Length);
 
@@ -467,8 +493,19 @@ namespace SignVideo
 
                 if (bRet)
                 {
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                    try
+                    {
+                        if (!EstaEnSalida(strPathFileToSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                            File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                        }
+                    }
+                    catch (System.Exception ex)
+                    {
+                        strRet = "TsaSignVideoCMS - ERROR ( " + ex.Message + " )";
+                        bRet = false;
+                    }
                 }
             }
             alzheimer();
@@ -572,8 +609,6 @@ namespace SignVideo
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
                 //Abrir el fichero de la primera firma
                 dataSigFS = new FileStream(strFileNameFirstSign, FileMode.Open, FileAccess.Read);
-                //Abrir el fichero destino de la firma
-                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
 
                 int lenPdf = Convert.ToInt32(dataFS.Length);
                 int lenSignature = Convert.ToInt32(dataSigFS.Length);
@@ -583,6 +618,8 @@ namespace SignVideo
                 dataSigFS.Read(msg, lenPdf, lenSignature);
 
                 byte[] signBuffer = SignMsgSC(strTsaUrl, strTsaUsr, strTsaPass, msg, x509client, true);
+                //Abrir el fichero destino de la firma
+                msgFS = new FileStream(strOutputPath + @"\" + Path.GetFileName(strFileNameOfSign), FileMode.Create, FileAccess.Write);
                 //Escribo
                 msgFS.Write(signBuffer, 0, signBuffer.Length);
 
@@ -608,10 +645,24 @@ namespace SignVideo
                 }
                 if (bRet)
                 {
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
-                    File.Delete(strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
-                    File.Move(strFileNameFirstSign, strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                    try
+                    {
+                        if (!EstaEnSalida(strPathFileToSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                            File.Move(strPathFileToSign, strOutputPath + @"\" + Path.GetFileName(strPathFileToSign));
+                        }
+                        if (!EstaEnSalida(strFileNameFirstSign, strOutputPath))
+                        {
+                            File.Delete(strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                            File.Move(strFileNameFirstSign, strOutputPath + @"\" + Path.GetFileName(strFileNameFirstSign));
+                        }
+                    }
+                    catch (System.Exception ex)
+                    {
+                        strRet = "SecondTsaSignVideoCMS - ERROR: " + ex.Message;
+                        bRet = false;
+                    }
                 }
             }
             alzheimer();
@@ -712,11 +763,19 @@ namespace SignVideo
             store.Close();
             return x509;
         }
+        /// <summary>
+        /// True when strFile already is the file of its name in the output folder, so moving it
+        /// there would delete it.
+        /// </summary>
+        private static bool EstaEnSalida(string strFile, string strOutputPath)
+        {
+            return String.Equals(Path.GetFullPath(strFile), Path.GetFullPath(strOutputPath + @"\" + Path.GetFileName(strFile)), StringComparison.OrdinalIgnoreCase);
+        }
         public static void alzheimer()
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1));
         }
     }
 }

@@ -45,7 +45,8 @@ namespace SignVideo
 				Org.BouncyCastle.X509.X509Certificate bouncyCert=objParse.ReadCertificate(cer.GetRawCertData());
 				listBouncy.Add(bouncyCert);
 			}
-			AcroFields fields=new PdfReader(strSource).AcroFields;
+			PdfReader reader=new PdfReader(strSource);
+			AcroFields fields=reader.AcroFields;
 			IList<string> names=fields.GetSignatureNames();
 			RetVerify[] arrVerify=new RetVerify[names.Count];
 			strRet="INFORME DE: ";
@@ -77,7 +78,7 @@ namespace SignVideo
 					issuer = arCA[1];
 
 				objVerify.FecFirma=pk.SignDate;
-				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,out objVerify.DeConfianza, ref strRet))
+				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,pk.SigningCertificate,full,out objVerify.DeConfianza, ref strRet))
 					return null;
 
 				objVerify.Caducado=ct.ExpirationCheck(pk.SigningCertificate.NotAfter, pk.SigningCertificate.NotBefore );
@@ -170,6 +171,7 @@ namespace SignVideo
 				arrVerify[t]=objVerify;
 				t++;
 			}
+			reader.Close();
 		
 			if (names.Count == 0)
 				strRet = "    DOCUMENTO NO FIRMADO.\r\n";
@@ -203,7 +205,8 @@ namespace SignVideo
 				Org.BouncyCastle.X509.X509Certificate bouncyCert=objParse.ReadCertificate(cer.GetRawCertData());
 				listBouncy.Add(bouncyCert);
 			}
-			AcroFields fields=new PdfReader(strSource).AcroFields;
+			PdfReader reader=new PdfReader(strSource);
+			AcroFields fields=reader.AcroFields;
 			IList<string> names=fields.GetSignatureNames();
 			RetVerify[] arrVerify=new RetVerify[names.Count];
 			strRet="INFORME DE: ";
@@ -235,7 +238,7 @@ namespace SignVideo
 					issuer = arCA[1];
 
 				objVerify.FecFirma=pk.SignDate;
-				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,out objVerify.DeConfianza, ref strRet))
+				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,pk.SigningCertificate,full,out objVerify.DeConfianza, ref strRet))
 					return null;
 
 				objVerify.Caducado=ct.ExpirationCheck(pk.SigningCertificate.NotAfter, pk.SigningCertificate.NotBefore );
@@ -329,6 +332,7 @@ namespace SignVideo
 				arrVerify[t]=objVerify;
 				t++;
 			}
+			reader.Close();
 		
 			if (names.Count == 0)
 				strRet = "    DOCUMENTO NO FIRMADO.\r\n";
@@ -355,7 +359,8 @@ namespace SignVideo
 				listBouncy.Add(bouncyCert);
 			}
 			
-			AcroFields fields=new PdfReader(strSource).AcroFields;
+			PdfReader reader=new PdfReader(strSource);
+			AcroFields fields=reader.AcroFields;
 			ArrayList names=new ArrayList();
 			foreach(string name in fields.GetSignatureNames())
 				names.Add(name);
@@ -392,7 +397,7 @@ namespace SignVideo
 					issuer = arCA[1];
 
 				objVerify.FecFirma=pk.SignDate;
-				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,out objVerify.DeConfianza, ref strRet))
+				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,pk.SigningCertificate,full,out objVerify.DeConfianza, ref strRet))
 					return null;
 
 				objVerify.Caducado=ct.ExpirationCheck(pk.SigningCertificate.NotAfter, pk.SigningCertificate.NotBefore );
@@ -485,6 +490,7 @@ namespace SignVideo
 				arrVerify[t]=objVerify;
 				t++;
 			}
+			reader.Close();
 		
 			if (names.Count == 0)
 				strRet = "    DOCUMENTO NO FIRMADO.\r\n";
@@ -507,7 +513,8 @@ namespace SignVideo
 				listBouncy.Add(bouncyCert);
 			}
 			
-			AcroFields fields=new PdfReader(strSource).AcroFields;
+			PdfReader reader=new PdfReader(strSource);
+			AcroFields fields=reader.AcroFields;
 			ArrayList names=new ArrayList();
 			foreach(string name in fields.GetSignatureNames())
 				names.Add(name);
@@ -544,7 +551,7 @@ namespace SignVideo
 					issuer = arCA[1];
 
 				objVerify.FecFirma=pk.SignDate;
-				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,out objVerify.DeConfianza, ref strRet))
+				if(!ct.EsDeConfianza(issuer,objVerify.SignedBy,pk.SigningCertificate,full,out objVerify.DeConfianza, ref strRet))
 					return null;
 
 				objVerify.Caducado=ct.ExpirationCheck(pk.SigningCertificate.NotAfter, pk.SigningCertificate.NotBefore );
@@ -638,6 +645,7 @@ namespace SignVideo
 				arrVerify[t]=objVerify;
 				t++;
 			}
+			reader.Close();
 		
 			if (names.Count == 0)
 				strRet = "    DOCUMENTO NO FIRMADO.\r\n";

@@ -16,7 +16,7 @@ namespace SignVideo
     class CVerifyVideoFiles
     {
         [DllImport("kernel32.dll", EntryPoint = "SetProcessWorkingSetSize", CharSet = CharSet.Ansi, SetLastError = true)]
-        private static extern int SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr process, IntPtr minimumWorkingSetSize, IntPtr maximumWorkingSetSize);
 
         public RetVerify VerifySignCms(string strSource, string strfileSignCms, bool bWithSara, ref string strRet)
         {
@@ -289,7 +289,7 @@ namespace SignVideo
             strRet = strRet + "      Integridad: " + objRet.Integro + "\r\n";
 
 
-            if (!objCert.EsDeConfianza(strCA, objRet.SignedBy, out objRet.DeConfianza, ref strRet))
+            if (!objCert.EsDeConfianza(strCA, objRet.SignedBy, cert, certs, out objRet.DeConfianza, ref strRet))
             {
                 return null;
             }
@@ -335,8 +335,8 @@ namespace SignVideo
 
                             strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name.ToString() + "\r\n";
                             objRet.RespTsa.IssueTsa = certTime.SubjectName.Name.ToString();
-                            strRet = strRet + "      Verificación de Huella de TSA: " + certTime.Verify() + "\r\n";
-                            objRet.RespTsa.VerifyTimeStamp = certTime.Verify();
+                            objRet.RespTsa.VerifyTimeStamp = VerifyTsaToken(bytSign, signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData, certTime);
+                            strRet = strRet + "      Verificación de Huella de TSA: " + objRet.RespTsa.VerifyTimeStamp + "\r\n";
                             strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objFecAuxTsa2.ToString()) + "\r\n";
                         }
                     }
@@ -596,7 +596,7 @@ namespace SignVideo
             strRet = strRet + "      Integridad: " + objRet.Integro + "\r\n";
 
 
-            if (!objCert.EsDeConfianza(strCA, objRet.SignedBy, out objRet.DeConfianza, ref strRet))
+            if (!objCert.EsDeConfianza(strCA, objRet.SignedBy, cert, certs, out objRet.DeConfianza, ref strRet))
             {
                 return null;
             }
@@ -641,8 +641,8 @@ namespace SignVideo
 
                             strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name.ToString() + "\r\n";
                             objRet.RespTsa.IssueTsa = certTime.SubjectName.Name.ToString();
-                            strRet = strRet + "      Verificación de Huella de TSA: " + certTime.Verify() + "\r\n";
-                            objRet.RespTsa.VerifyTimeStamp = certTime.Verify();
+                            objRet.RespTsa.VerifyTimeStamp = VerifyTsaToken(bytSign, signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData, certTime);
+                            strRet = strRet + "      Verificación de Huella de TSA: " + objRet.RespTsa.VerifyTimeStamp + "\r\n";
                             strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objFecAuxTsa2.ToString()) + "\r\n";
                         }
                     }
@@ -683,11 +683,30 @@ namespace SignVideo
 
             return objRet;
         }
+        ///<summary>
+        /// The time stamp holds only when certTime signed the token and its imprint is the hash of
+        /// the stamped signature value, the hash that GetTimestamp sends to the TSA.
+        ///</summary>
+        private static bool VerifyTsaToken(Byte[] bytSign, Byte[] bytToken, X509Certificate2 certTime)
+        {
+            try
+            {
+                Org.BouncyCastle.Tsp.TimeStampToken objToken = new Org.BouncyCastle.Tsp.TimeStampToken(new Org.BouncyCastle.Cms.CmsSignedData(bytToken));
+                objToken.Validate(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certTime));
+                Byte[] bytFirma = new Org.BouncyCastle.Cms.CmsSignedData(bytSign).GetSignerInfos().GetSigners()[0].GetSignature();
+                return Org.BouncyCastle.Utilities.Arrays.AreEqual(objToken.TimeStampInfo.GetMessageImprintDigest(),
+                    Org.BouncyCastle.Security.DigestUtilities.CalculateDigest(objToken.TimeStampInfo.MessageImprintAlgOid, bytFirma));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
         public static void alzheimer()
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1));
         }
 
     }

@@ -48,10 +48,11 @@ namespace SignVideo
                 strIssuer = StrIssuerSubor[0];
                 if (StrIssuerSubor[0] == "") { strIssuer = StrIssuerSubor[1]; }
 
+                // The subordinate CA is the issuer; it is returned once its own root is trusted.
                 foreach (X509Certificate2 cert in CertsFichero)
                 {
                     Org.BouncyCastle.X509.X509Certificate CertTek = CertificateParser.ReadCertificate(cert.GetRawCertData());
-                    if (CertTek.SubjectDN.ToString().Contains(strIssuer)) { return CertTek; }
+                    if (CertTek.SubjectDN.ToString().Contains(strIssuer)) { return CertEmisor; }
                 }
             }
             else//No estamos con un ceritificado subordinado
@@ -126,13 +127,31 @@ namespace SignVideo
             return strDatosCer;
         }
 
-        public bool EsDeConfianza(string CA, string CN, out bool bConfianza, ref string strRetConfianza)
+        /// <summary>
+        /// Cert is trusted when its chain, completed with Certs and the user's and machine's stores,
+        /// ends in a trusted root. Expiry and revocation are reported apart, so they are not checked here.
+        /// </summary>
+        public bool EsDeConfianza(string CA, string CN, X509Certificate2 Cert, X509Certificate2Collection Certs, out bool bConfianza, ref string strRetConfianza)
         {
-            bConfianza = true;
+            X509Chain objChain = new X509Chain();
+            objChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            objChain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+            objChain.ChainPolicy.ExtraStore.AddRange(Certs);
+            bConfianza = objChain.Build(Cert);
 
-            strRetConfianza += "      Confianza: True\r\n";
+            strRetConfianza += "      Confianza: " + bConfianza + "\r\n";
 
             return true;
+        }
+
+        public bool EsDeConfianza(string CA, string CN, Org.BouncyCastle.X509.X509Certificate Cert, Org.BouncyCastle.X509.X509Certificate[] Certs, out bool bConfianza, ref string strRetConfianza)
+        {
+            X509Certificate2Collection objCerts = new X509Certificate2Collection();
+            foreach (Org.BouncyCastle.X509.X509Certificate objCert in Certs)
+            {
+                objCerts.Add(new X509Certificate2(objCert.GetEncoded()));
+            }
+            return EsDeConfianza(CA, CN, new X509Certificate2(Cert.GetEncoded()), objCerts, out bConfianza, ref strRetConfianza);
         }
     }
 }

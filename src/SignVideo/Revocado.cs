@@ -29,9 +29,9 @@ namespace SignVideo
             return OCSP_validation(X509ClientCert, strUrl, out respMsg);
         }
         /// <summary>
-        /// Returns Good, Revoked or Unknown only when the response is signed correctly and lists
-        /// this certificate; every other outcome gives Invalid. Network and parse errors are not
-        /// caught here and reach the caller.
+        /// Returns Good, Revoked or Unknown only when the response is signed correctly, answers this
+        /// request (its nonce, if it carries one), is current and lists this certificate; every other
+        /// outcome gives Invalid. Network and parse errors are not caught here and reach the caller.
         /// </summary>
         public OCSPStatus OCSP_validation(Org.BouncyCastle.X509.X509Certificate X509ClientCert, string srtUrlOcsp, out string respMsg)
         {
@@ -41,11 +41,22 @@ namespace SignVideo
             // request ID and to check the response signature, so it must be the CA that issued
             // X509ClientCert.
             Org.BouncyCastle.X509.X509Certificate X509SubOClientCert = new CertTools().GetSubordinatedCert(X509ClientCert);
+            if (X509SubOClientCert == null)
+            {
+                respMsg = "Validación OCSP (" + srtUrlOcsp + "): No se encuentra el certificado del emisor";
+                return OCSPStatus.Invalid;
+            }
 
             OcspReqGenerator gen = new OcspReqGenerator();
             // 1.3.14.3.2.26 is SHA-1; the request ID holds SHA-1 hashes of the issuer name and key
             // plus the serial number, and the responder matches on these.
             gen.AddRequest(new CertificateID("1.3.14.3.2.26", X509SubOClientCert, X509ClientCert.SerialNumber));
+            // A fresh nonce binds the response to this request, so an old response cannot be replayed.
+            byte[] bytNonce = new byte[16];
+            new Org.BouncyCastle.Security.SecureRandom().NextBytes(bytNonce);
+            Org.BouncyCastle.Asn1.X509.X509ExtensionsGenerator extGen = new Org.BouncyCastle.Asn1.X509.X509ExtensionsGenerator();
+            extGen.AddExtension(Org.BouncyCastle.Asn1.Ocsp.OcspObjectIdentifiers.PkixOcspNonce, false, new Org.BouncyCastle.Asn1.DerOctetString(bytNonce));
+            gen.SetRequestExtensions(extGen.Generate());
 
             // Generate Ocsp request
             OcspReq req = gen.Generate();
@@ -66,9 +77,16 @@ namespace SignVideo
             System.Net.HttpWebResponse httpResp = (System.Net.HttpWebResponse)httpConn.GetResponse();
             System.IO.Stream respStream = httpResp.GetResponseStream();
 
-            OcspResp ocspResp = new OcspResp(new System.IO.BufferedStream(respStream));
-            // Sin cerrarla, la conexión sigue ocupada y a partir de la tercera consulta no queda ninguna libre.
-            httpResp.Close();
+            OcspResp ocspResp;
+            try
+            {
+                ocspResp = new OcspResp(new System.IO.BufferedStream(respStream));
+            }
+            finally
+            {
+                // Sin cerrarla, la conexión sigue ocupada y a partir de la tercera consulta no queda ninguna libre.
+                httpResp.Close();
+            }
             // Any non-successful responder status, such as malformed request or try later, falls
             // through to Invalid.
             if (ocspResp.Status == OcspRespStatus.Successful)
@@ -87,6 +105,14 @@ namespace SignVideo
                     return OCSPStatus.Invalid;
                 }
 
+                // A responder that echoes the nonce must echo this request's one.
+                Org.BouncyCastle.Asn1.Asn1OctetString respNonce = basicResp.GetExtensionValue(Org.BouncyCastle.Asn1.Ocsp.OcspObjectIdentifiers.PkixOcspNonce);
+                if (respNonce != null && !Org.BouncyCastle.Utilities.Arrays.AreEqual(respNonce.GetOctets(), new Org.BouncyCastle.Asn1.DerOctetString(bytNonce).GetEncoded()))
+                {
+                    respMsg = "Validación OCSP (" + srtUrlOcsp + "): La respuesta OCSP no corresponde a la petición";
+                    return OCSPStatus.Invalid;
+                }
+
                 SingleResp[] vResp = basicResp.Responses;
 
                 // A response may hold entries for other certificates; those are skipped, and the
@@ -96,6 +122,12 @@ namespace SignVideo
                     CertificateID certID = singleResp.GetCertID();
                     if (certIdToLook.Equals(certID))
                     {
+                        // An entry not yet valid or past its next update is stale, with five minutes of clock skew.
+                        if (singleResp.ThisUpdate > DateTime.UtcNow.AddMinutes(5) || (singleResp.NextUpdate != null && singleResp.NextUpdate.Value < DateTime.UtcNow.AddMinutes(-5)))
+                        {
+                            respMsg = "Validación OCSP (" + srtUrlOcsp + "): La respuesta OCSP no está vigente";
+                            return OCSPStatus.Invalid;
+                        }
                         object evalCert = singleResp.GetCertStatus();
                         if (evalCert == Org.BouncyCastle.Ocsp.CertificateStatus.Good)
                         {

@@ -7,7 +7,7 @@ namespace SignVideo
     {
 
         [DllImport("kernel32.dll",EntryPoint = "SetProcessWorkingSetSize", CharSet = CharSet.Ansi, SetLastError = true)]
-        private static extern int SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr process, IntPtr minimumWorkingSetSize, IntPtr maximumWorkingSetSize);
 
         /// <summary>
         /// Signing itself is done by CSignVideoFiles. These wrappers add a forced memory release
@@ -30,6 +30,7 @@ namespace SignVideo
         {
             CSignVideoFiles oSCS = new CSignVideoFiles();
             bool bRet = oSCS.SecondSignVideoCMS(PathFileToSign,  FileNameFirstSign, PathFilePfx, Password, OutputPath, FileNameOfSign, bWithRedSara, ref Ret);
+            oSCS.Dispose();
             alzheimer();
 
             return bRet;
@@ -40,6 +41,7 @@ namespace SignVideo
         {
             CSignVideoFiles oSCS = new CSignVideoFiles();
             bool bRet = oSCS.TsaSignVideoCMS(TsaUrl, TsaUsr, TsaPass, PathFileToSign, PathFilePfx, Password, OutputPath, FileNameOfSign, bWithRedSara, ref Ret);
+            oSCS.Dispose();
             alzheimer();
 
             return bRet;
@@ -49,6 +51,7 @@ namespace SignVideo
         {
             CSignVideoFiles oSCS = new CSignVideoFiles();
             bool bRet = oSCS.SecondTsaSignVideoCMS(TsaUrl, TsaUsr, TsaPass, PathFileToSign, strFileNameFirstSign, PathFilePfx, Password, OutputPath, FileNameOfSign, bWithRedSara, ref Ret);
+            oSCS.Dispose();
             alzheimer();
 
             return bRet;
@@ -62,7 +65,7 @@ namespace SignVideo
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
+            SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1));
         }
 
 

@@ -12,7 +12,7 @@ namespace SignVideo
     public class VerifyVideoFiles
     {
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern int SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr process, IntPtr minimumWorkingSetSize, IntPtr maximumWorkingSetSize);
 
         public RetVerify VerifySignOcsp(string FileNameVideo, string FileNameSigned, string OcspUrl, bool bWithRedSara, ref string Ret)
         {
@@ -68,7 +68,7 @@ namespace SignVideo
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1));
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Xml.Serialization;
 using VideoActasLib.AFirmaInterface;
+using VideoActasLib.RespValidaCertAFirma;
 using Xunit;
 
 namespace SignVideo.Tests
@@ -31,6 +33,8 @@ namespace SignVideo.Tests
             RetVerify objRet = Verificar(objEnv.Bueno, ref strRet);
             Assert.Equal(OCSPStatus.Good, objRet.EstadoRevocacion);
             Assert.Contains("<estado>0</estado>", objRet.DesripRevocacion);
+            mensajeSalida objSalida = (mensajeSalida)new XmlSerializer(typeof(mensajeSalida)).Deserialize(new StringReader(objRet.DesripRevocacion));
+            Assert.Equal("0", objSalida.respuesta[0][0].resultado);
             objRet = Verificar(objEnv.Revocado, ref strRet);
             Assert.Equal(OCSPStatus.Revoked, objRet.EstadoRevocacion);
             Assert.Contains("El certificado está revocado", objRet.DesripRevocacion);

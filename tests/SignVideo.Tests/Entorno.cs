@@ -26,7 +26,7 @@ namespace SignVideo.Tests
         public const string OcspFalsoUrl = "http://127.0.0.1:18889";
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "actas-" + Guid.NewGuid().ToString("N"));
         public readonly Pki Pki;
-        public readonly Firmante Bueno, Segundo, Revocado, Caducado;
+        public readonly Firmante Bueno, Segundo, Revocado, Caducado, Ajeno;
         private readonly X509Certificate2 objCaStore;
         private readonly List<Process> lstProcs = new List<Process>();
 
@@ -38,6 +38,8 @@ namespace SignVideo.Tests
             Segundo = Pki.Emitir("Firmante Segundo", Pki.Ca, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30));
             Revocado = Pki.Emitir("Firmante Revocado", Pki.Ca, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30), true);
             Caducado = Pki.Emitir("Firmante Caducado", Pki.Ca, DateTime.UtcNow.AddDays(-30), DateTime.UtcNow.AddDays(-1));
+            // Self-signed, in no store: a signer whose CA this machine does not know.
+            Ajeno = Pki.Emitir("Firmante Ajeno", null, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30));
             Firmante objFalso = Pki.Emitir("Respondedor Falso", null, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30));
             Pki.WritePem("falso.pem", objFalso.Cert);
             Pki.WritePem("falso.key", objFalso.Key);

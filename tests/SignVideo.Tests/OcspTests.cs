@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace SignVideo.Tests
@@ -40,6 +41,36 @@ namespace SignVideo.Tests
             RetVerify objRet = Verificar(objEnv.Bueno, Entorno.OcspFalsoUrl, ref strRet);
             Assert.Equal(OCSPStatus.Invalid, objRet.EstadoRevocacion);
             Assert.Contains("La firma de la respuesta OCSP no es válida", objRet.DesripRevocacion);
+        }
+
+        [Fact]
+        public void A_signer_whose_CA_is_not_installed_is_untrusted_and_invalid()
+        {
+            string strRet = string.Empty;
+            RetVerify objRet = Verificar(objEnv.Ajeno, Entorno.OcspUrl, ref strRet);
+            Assert.False(objRet.DeConfianza);
+            Assert.Equal(OCSPStatus.Invalid, objRet.EstadoRevocacion);
+            Assert.Contains("No se encuentra el certificado del emisor", objRet.DesripRevocacion);
+        }
+
+        [Fact]
+        public void The_issuer_of_a_certificate_from_a_subordinate_CA_is_that_CA()
+        {
+            Firmante objSub = objEnv.Pki.Emitir("CA Subordinada", objEnv.Pki.Ca, System.DateTime.UtcNow.AddDays(-1), System.DateTime.UtcNow.AddDays(30));
+            Firmante objHoja = objEnv.Pki.Emitir("Firmante Subordinado", objSub, System.DateTime.UtcNow.AddDays(-1), System.DateTime.UtcNow.AddDays(30));
+            X509Certificate2 objSubStore = new X509Certificate2(objSub.Cert.GetEncoded());
+            X509Store objStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            objStore.Open(OpenFlags.ReadWrite);
+            objStore.Add(objSubStore);
+            try
+            {
+                Assert.Equal(objSub.Cert.SubjectDN, new CertTools().GetSubordinatedCert(objHoja.Cert).SubjectDN);
+            }
+            finally
+            {
+                objStore.Remove(objSubStore);
+                objStore.Close();
+            }
         }
 
         [Fact]

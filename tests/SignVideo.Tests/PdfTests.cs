@@ -49,6 +49,22 @@ namespace SignVideo.Tests
         }
 
         [Fact]
+        public void A_signer_from_an_unknown_CA_is_not_trusted()
+        {
+            Pki.EscribirPdf(objEnv.Pki.Path("ajeno.pdf"), 1);
+            Pki.FirmarPdf(objEnv.Pki.Path("ajeno.pdf"), objEnv.Pki.Path("ajeno1.pdf"), objEnv.Bueno, null);
+            Pki.FirmarPdf(objEnv.Pki.Path("ajeno1.pdf"), objEnv.Pki.Path("ajeno2.pdf"), objEnv.Ajeno, null);
+            string strRet = string.Empty;
+            RetVerify[] arrRet = new VerifyPdfFiles().VerifySignTsa(objEnv.Pki.Path("ajeno2.pdf"), false, ref strRet);
+            Assert.True(arrRet[0].DeConfianza);
+            Assert.False(arrRet[1].DeConfianza);
+            Assert.Contains("Confianza: False", strRet);
+            arrRet = new VerifyPdfFiles().VerifySign(objEnv.Pki.Path("ajeno2.pdf"), false, ref strRet);
+            Assert.False(arrRet[0].DeConfianza);
+            Assert.True(arrRet[1].DeConfianza);
+        }
+
+        [Fact]
         public void MyPdfPageEventHelpCVS_writes_its_text_on_every_page()
         {
             string strPdf = objEnv.Pki.Path("pie.pdf");

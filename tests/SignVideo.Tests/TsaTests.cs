@@ -27,6 +27,7 @@ namespace SignVideo.Tests
             RetVerify objRet = new VerifyVideoFiles().VerifySign(strVideo, strSign, false, ref strRet);
             Assert.True(objRet.Integro);
             Assert.Contains("CN=TSA de pruebas", objRet.RespTsa.IssueTsa);
+            Assert.True(objRet.RespTsa.VerifyTimeStamp);
             Assert.InRange(objRet.RespTsa.FecTsa, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
             Assert.Contains("Fecha de TSA: ", strRet);
         }

@@ -44,6 +44,21 @@ namespace SignVideo.Tests
         }
 
         [Fact]
+        public void Only_a_signer_whose_chain_ends_in_a_trusted_root_is_trusted()
+        {
+            byte[] bytVideo = Video();
+            string strVideo = objEnv.Escribir("confianza.mp4", bytVideo);
+            string strRet = string.Empty;
+            Assert.True(new VerifyVideoFiles().VerifySign(strVideo, objEnv.Escribir("confianza.p7s", Pki.FirmarCms(bytVideo, objEnv.Bueno)), false, ref strRet).DeConfianza);
+            Assert.Contains("Confianza: True", strRet);
+
+            RetVerify objRet = new VerifyVideoFiles().VerifySign(strVideo, objEnv.Escribir("ajeno.p7s", Pki.FirmarCms(bytVideo, objEnv.Ajeno)), false, ref strRet);
+            Assert.True(objRet.Integro);
+            Assert.False(objRet.DeConfianza);
+            Assert.Contains("Confianza: False", strRet);
+        }
+
+        [Fact]
         public void VerifyTwoSigns_checks_the_second_signature_over_video_and_first_signature()
         {
             byte[] bytVideo = Video();

@@ -184,6 +184,11 @@ namespace VideoActasLib.AFirmaInterface
             }
             catch (Exception)
             {
+                // Sin nodo respuesta ni Excepcion la respuesta no se puede leer.
+                if (xmlNoLResp == null || xmlNoLResp.Count == 0 || ((XmlElement)(xmlNoLResp[0])).GetElementsByTagName("Excepcion").Count == 0)
+                {
+                    return "ERROR";
+                }
                 XmlNodeList xmlErrores = ((XmlElement)(xmlNoLResp[0])).GetElementsByTagName("Excepcion");
                 XmlNodeList xmlCodError = ((XmlElement)(xmlErrores[0])).GetElementsByTagName("codigoError");
                 XmlNodeList xmlDescripcion = ((XmlElement)(xmlErrores[0])).GetElementsByTagName("descripcion");

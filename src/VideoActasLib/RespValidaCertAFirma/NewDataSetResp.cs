@@ -17,7 +17,7 @@ namespace VideoActasLib.RespValidaCertAFirma {
         
         private string versionMsgField;
         
-        private mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion[][][] respuestaField;
+        private mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion[][] respuestaField;
         
         /// <remarks/>
         public string peticion {
@@ -42,7 +42,7 @@ namespace VideoActasLib.RespValidaCertAFirma {
         /// <remarks/>
         [System.Xml.Serialization.XmlArrayItemAttribute("ResultadoProcesamiento", typeof(mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion[]), IsNullable=false)]
         [System.Xml.Serialization.XmlArrayItemAttribute("ResultadoValidacion", typeof(mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion), IsNullable=false, NestingLevel=1)]
-        public mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion[][][] respuesta {
+        public mensajeSalidaRespuestaResultadoProcesamientoResultadoValidacion[][] respuesta {
             get {
                 return this.respuestaField;
             }
