@@ -313,7 +313,7 @@ namespace SignVideo
             for (int i = 0; i < signedCms.SignerInfos[0].UnsignedAttributes.Count; i++)
             {
 
-                if (signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Oid.Value.CompareTo("1.2.840.113549.1.9.16.2.14") == 0)
+                if (signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Oid.Value.CompareTo(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken.Id) == 0)
                 {
                     SignedCms sgnTime = new SignedCms();
                     
@@ -620,7 +620,7 @@ namespace SignVideo
             for (int i = 0; i < signedCms.SignerInfos[0].UnsignedAttributes.Count; i++)
             {
 
-                if (signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Oid.Value.CompareTo("1.2.840.113549.1.9.16.2.14") == 0)
+                if (signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Oid.Value.CompareTo(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken.Id) == 0)
                 {
                     SignedCms sgnTime = new SignedCms();
                     sgnTime.Decode(signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData);

@@ -48,9 +48,9 @@ namespace SignVideo
             }
 
             OcspReqGenerator gen = new OcspReqGenerator();
-            // 1.3.14.3.2.26 is SHA-1; the request ID holds SHA-1 hashes of the issuer name and key
-            // plus the serial number, and the responder matches on these.
-            gen.AddRequest(new CertificateID("1.3.14.3.2.26", X509SubOClientCert, X509ClientCert.SerialNumber));
+            // The request ID holds SHA-1 hashes of the issuer name and key plus the serial number,
+            // and the responder matches on these.
+            gen.AddRequest(new CertificateID(Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers.IdSha1.Id, X509SubOClientCert, X509ClientCert.SerialNumber));
             // A fresh nonce binds the response to this request, so an old response cannot be replayed.
             byte[] bytNonce = new byte[16];
             new Org.BouncyCastle.Security.SecureRandom().NextBytes(bytNonce);
@@ -94,7 +94,7 @@ namespace SignVideo
                 // Built exactly like the request ID, so Equals below matches only the entry for
                 // this certificate's hash algorithm, issuer hashes and serial.
                 CertificateID certIdToLook =
-                    new CertificateID("1.3.14.3.2.26", X509SubOClientCert, X509ClientCert.SerialNumber);
+                    new CertificateID(Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers.IdSha1.Id, X509SubOClientCert, X509ClientCert.SerialNumber);
                 BasicOcspResp basicResp = (BasicOcspResp)ocspResp.GetResponseObject();
 
                 // The signature is checked before any status is read, so an unsigned or wrongly
@@ -196,9 +196,9 @@ namespace SignVideo
                     // valid, which skips it.
                     responderCert.CheckValidity();
                     var eku = responderCert.GetExtendedKeyUsage();
-                    // 1.3.6.1.5.5.7.3.9 is the OCSP-signing purpose; a certificate from the same
-                    // CA without it cannot vouch for responses.
-                    if (eku == null || !eku.Contains(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.3.6.1.5.5.7.3.9")))
+                    // A certificate from the same CA without the OCSP-signing purpose cannot vouch
+                    // for responses.
+                    if (eku == null || !eku.Contains(Org.BouncyCastle.Asn1.X509.KeyPurposeID.id_kp_OCSPSigning))
                     {
                         continue;
                     }
