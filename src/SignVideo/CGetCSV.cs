@@ -21,9 +21,7 @@ namespace SignVideo
         // CONVIERTE UN ARRAY DE CARACTERES EN UN TEXTO ENTENDIBLE PARA EL SER HUMANO
         public string getString(byte[] text)
         {
-            String retval = null;
-            retval = new UTF8Encoding().GetString(text);
-            return retval;
+            return new UTF8Encoding().GetString(text);
         }
 
       

@@ -64,8 +64,6 @@ namespace SignVideo
 
                 for (int pageNumber = 1; pageNumber <= j; ++pageNumber)
                 {
-                    Rectangle psize = reader.GetPageSizeWithRotation(pageNumber);
-
                     PdfContentByte over = stamper.GetOverContent(pageNumber);
 
                     over.BeginText();

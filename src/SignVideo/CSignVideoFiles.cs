@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Pkcs;
@@ -704,9 +703,6 @@ namespace SignVideo
 		// valid.
 		SignerInformation m_signer2 = SignerInformation.ReplaceUnsignedAttributes(m_signer, m_tAttr);
 
-		ArrayList m_signers = new ArrayList();
-		m_signers.Add(m_signer2);
-
 		SignerInformationStore signerStoreNew = new SignerInformationStore(m_signer2);
 
 		//Create the Signature with timestamp
@@ -727,7 +723,7 @@ namespace SignVideo
             VideoActasLib.CamerFirmaInterface.TsaClientCamerFirma objTsaClientCamerFirma = new VideoActasLib.CamerFirmaInterface.TsaClientCamerFirma(tsaUrl, tsaUsr, tsaPass);
 
              const string id_aa_signatureTimeStampToken = "1.2.840.113549.1.9.16.2.14";
-            Asn1InputStream tempstream = new Asn1InputStream(new MemoryStream(((ITSAClient)objTsaClientCamerFirma).GetTimeStampToken(digest)));
+            Asn1InputStream tempstream = new Asn1InputStream(new MemoryStream(objTsaClientCamerFirma.GetTimeStampToken(digest)));
 
             Asn1EncodableVector unauthAttrs = new Asn1EncodableVector();
             Asn1EncodableVector v = new Asn1EncodableVector();

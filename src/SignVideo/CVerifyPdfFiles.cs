@@ -56,7 +56,7 @@ namespace SignVideo
 			for (int k = 0; k < names.Count; ++k)
 			{
 				RetVerify objVerify=new RetVerify();
-				string name = (string)names[k];
+				string name = names[k];
 				PdfPKCS7 pk = fields.VerifySignature(name);
 				DateTime tsDate=pk.SignDate;
 				//Comprueba si la firma es válida con el método propio de PdfPKCS7
@@ -141,7 +141,6 @@ namespace SignVideo
 					
 				
 					X509Name emitterBySignerID=ts.SignerID.Issuer;
-					emitterBySignerID.ToAsn1Object();
 					string stEmitterBysignerId=emitterBySignerID.ToString();
 
 					objVerify.RespTsa=new RetTsa();
@@ -216,7 +215,7 @@ namespace SignVideo
 			for (int k = 0; k < names.Count; ++k)
 			{
 				RetVerify objVerify=new RetVerify();
-				string name = (string)names[k];
+				string name = names[k];
 				PdfPKCS7 pk = fields.VerifySignature(name);
 				DateTime tsDate=pk.SignDate;
 				//Comprueba si la firma es válida con el método propio de PdfPKCS7
@@ -300,7 +299,6 @@ namespace SignVideo
 					bool verifyTST=pk.VerifyTimestampImprint();				
 				
 					X509Name emitterBySignerID=ts.SignerID.Issuer;
-					emitterBySignerID.ToAsn1Object();
 					string stEmitterBysignerId=emitterBySignerID.ToString();
 
 					objVerify.RespTsa=new RetTsa();
@@ -467,7 +465,6 @@ namespace SignVideo
 					bool verifyTST=pk.VerifyTimestampImprint();				
 				
 					X509Name emitterBySignerID=ts.SignerID.Issuer;
-					emitterBySignerID.ToAsn1Object();
 					string stEmitterBysignerId=emitterBySignerID.ToString();
 
 					objVerify.RespTsa=new RetTsa();
@@ -622,7 +619,6 @@ namespace SignVideo
 					bool verifyTST=pk.VerifyTimestampImprint();				
 				
 					X509Name emitterBySignerID=ts.SignerID.Issuer;
-					emitterBySignerID.ToAsn1Object();
 					string stEmitterBysignerId=emitterBySignerID.ToString();
 
 					objVerify.RespTsa=new RetTsa();

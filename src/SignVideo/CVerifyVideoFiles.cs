@@ -267,13 +267,11 @@ namespace SignVideo
             }
 
 
-            SignerInfoCollection signers = signedCms.SignerInfos;
             ContentInfo objCont = signedCms.ContentInfo;
 
             X509Certificate2Collection certs = signedCms.Certificates;
             X509Certificate2 cert = signedCms.SignerInfos[0].Certificate ?? certs[certs.Count - 1];
 
-            UTF8Encoding utf8Encoding = new UTF8Encoding();
             CertTools objCert = new CertTools();
 
             objRet.SignedBy = objCert.GetCN(cert.SubjectName.Name);
@@ -319,8 +317,6 @@ namespace SignVideo
                     
                     sgnTime.Decode(signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData);
 
-                    SignerInfoCollection signersTime = sgnTime.SignerInfos;
-                    ContentInfo objContTime = sgnTime.ContentInfo;
                     X509Certificate2Collection certsTime = sgnTime.Certificates;
                     X509Certificate2 certTime = sgnTime.SignerInfos[0].Certificate ?? certsTime[certsTime.Count - 1];
                     for (int j = 0; j < sgnTime.SignerInfos[0].SignedAttributes.Count; j++)
@@ -329,27 +325,21 @@ namespace SignVideo
                         {
                             Pkcs9SigningTime objTime = (Pkcs9SigningTime)sgnTime.SignerInfos[0].SignedAttributes[j].Values[0];
                             objRet.RespTsa = new RetTsa();
-                            DateTime foraux = objTime.SigningTime;
-                            objRet.RespTsa.FecTsa = foraux;
-                            DateTime objFecAuxTsa2 = objRet.RespTsa.FecTsa.ToLocalTime();
+                            objRet.RespTsa.FecTsa = objTime.SigningTime;
 
-                            strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name.ToString() + "\r\n";
-                            objRet.RespTsa.IssueTsa = certTime.SubjectName.Name.ToString();
+                            strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name + "\r\n";
+                            objRet.RespTsa.IssueTsa = certTime.SubjectName.Name;
                             objRet.RespTsa.VerifyTimeStamp = VerifyTsaToken(bytSign, signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData, certTime);
                             strRet = strRet + "      Verificación de Huella de TSA: " + objRet.RespTsa.VerifyTimeStamp + "\r\n";
-                            strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objFecAuxTsa2.ToString()) + "\r\n";
+                            strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objRet.RespTsa.FecTsa.ToLocalTime().ToString()) + "\r\n";
                         }
                     }
-
-                    string ret = signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Format(false);
-                    X509Certificate CertificadoTSA = certTime;
 
                 }
             }
 
             if (bWithRedSara)
             {
-                string strDesc = String.Empty;
                 objRet.EstadoRevocacion = OCSPStatus.Unknown;
                 Revocado objRev = new Revocado();
                 objRet.EstadoRevocacion = objRev.ValidarCerAFirma(Convert.ToBase64String(cert.GetRawCertData()), ref objRet.DesripRevocacion);
@@ -580,7 +570,6 @@ namespace SignVideo
             X509Certificate2Collection certs = signedCms.Certificates;
             X509Certificate2 cert = signedCms.SignerInfos[0].Certificate ?? certs[certs.Count - 1];
 
-            UTF8Encoding utf8Encoding = new UTF8Encoding();
             CertTools objCert = new CertTools();
 
             objRet.SignedBy = objCert.GetCN(cert.SubjectName.Name);
@@ -625,8 +614,6 @@ namespace SignVideo
                     SignedCms sgnTime = new SignedCms();
                     sgnTime.Decode(signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData);
 
-                    SignerInfoCollection signersTime = sgnTime.SignerInfos;
-                    ContentInfo objContTime = sgnTime.ContentInfo;
                     X509Certificate2Collection certsTime = sgnTime.Certificates;
                     X509Certificate2 certTime = sgnTime.SignerInfos[0].Certificate ?? certsTime[certsTime.Count - 1];
                     for (int j = 0; j < sgnTime.SignerInfos[0].SignedAttributes.Count; j++)
@@ -635,27 +622,21 @@ namespace SignVideo
                         {
                             Pkcs9SigningTime objTime = (Pkcs9SigningTime)sgnTime.SignerInfos[0].SignedAttributes[j].Values[0];
                             objRet.RespTsa = new RetTsa();
-                            DateTime foraux = objTime.SigningTime;
-                            objRet.RespTsa.FecTsa = foraux;
-                            DateTime objFecAuxTsa2 = objRet.RespTsa.FecTsa.ToLocalTime();
+                            objRet.RespTsa.FecTsa = objTime.SigningTime;
 
-                            strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name.ToString() + "\r\n";
-                            objRet.RespTsa.IssueTsa = certTime.SubjectName.Name.ToString();
+                            strRet = strRet + "      Nombre del CA de TSA: " + certTime.SubjectName.Name + "\r\n";
+                            objRet.RespTsa.IssueTsa = certTime.SubjectName.Name;
                             objRet.RespTsa.VerifyTimeStamp = VerifyTsaToken(bytSign, signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].RawData, certTime);
                             strRet = strRet + "      Verificación de Huella de TSA: " + objRet.RespTsa.VerifyTimeStamp + "\r\n";
-                            strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objFecAuxTsa2.ToString()) + "\r\n";
+                            strRet = strRet + "      Fecha de TSA: " + (objRet.RespTsa.FecTsa.ToString() + " UTC   - Hora Local: " + objRet.RespTsa.FecTsa.ToLocalTime().ToString()) + "\r\n";
                         }
                     }
-
-                    string ret = signedCms.SignerInfos[0].UnsignedAttributes[i].Values[0].Format(false);
-                    X509Certificate CertificadoTSA = certTime;
 
                 }
             }
 
             if (bWithRedSara)
             {
-                string strDesc = String.Empty;
                 objRet.EstadoRevocacion = OCSPStatus.Unknown;
                 Revocado objRev = new Revocado();
                 objRet.EstadoRevocacion = objRev.ValidarCerAFirma(Convert.ToBase64String(cert.GetRawCertData()), ref objRet.DesripRevocacion);

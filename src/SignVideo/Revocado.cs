@@ -35,7 +35,6 @@ namespace SignVideo
         /// </summary>
         public OCSPStatus OCSP_validation(Org.BouncyCastle.X509.X509Certificate X509ClientCert, string srtUrlOcsp, out string respMsg)
         {
-            Org.BouncyCastle.X509.X509CertificateParser cp = new Org.BouncyCastle.X509.X509CertificateParser();
 
             // The certificate from GetSubordinatedCert is used as the issuer, both to build the
             // request ID and to check the response signature, so it must be the CA that issued

@@ -206,7 +206,6 @@ namespace VideoActasLib.AFirmaInterface
         private bool GetRespuestaDeAFirma(string strOrigenXml)
         {
             bool bRet = false;
-            MemoryStream vStream = new MemoryStream(Encoding.ASCII.GetBytes(strOrigenXml));
             TextReader txtReader = null;
             try
             {
