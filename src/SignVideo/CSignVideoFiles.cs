@@ -141,12 +141,12 @@ namespace SignVideo
                 //Abrir el fichero original
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
                 //Asigno memoria.
-                int lenPdf = Convert.ToInt32(dataFS.Length);
+                int lenVideo = Convert.ToInt32(dataFS.Length);
                 // The whole file is held in memory; Convert.ToInt32 throws OverflowException above
                 // 2 GB, and the catch below turns that into a false result.
-                byte[] msg = new byte[lenPdf];
+                byte[] msg = new byte[lenVideo];
                 //Paso el fichero al buffer
-                dataFS.Read(msg, 0, lenPdf);
+                dataFS.Read(msg, 0, lenVideo);
                 //Firmo
                 ContentInfo contentInfo = new ContentInfo(msg);
                 // Detached: the signature file holds no video bytes, so verifying needs the video
@@ -304,15 +304,15 @@ namespace SignVideo
                 //Abrir el fichero de la primera firma
                 dataSigFS = new FileStream(strFileNameFirstSign, FileMode.Open, FileAccess.Read);
                 //Asigno memoria.
-                int lenPdf = Convert.ToInt32(dataFS.Length);
+                int lenVideo = Convert.ToInt32(dataFS.Length);
                 int lenSignature = Convert.ToInt32(dataSigFS.Length);
                 // The content is the two files back to back: a 1,000-byte video and a 3,000-byte
                 // first signature give 4,000 bytes, video at 0..999 and signature at 1000..3999. A
                 // verifier must join them in the same order.
-                byte[] msg = new byte[lenPdf + lenSignature];
+                byte[] msg = new byte[lenVideo + lenSignature];
                 //Paso los ficheros al buffer
-                dataFS.Read(msg, 0, lenPdf);
-                dataSigFS.Read(msg, lenPdf, lenSignature);
+                dataFS.Read(msg, 0, lenVideo);
+                dataSigFS.Read(msg, lenVideo, lenSignature);
                 //Firmo
                 ContentInfo contentInfo = new ContentInfo(msg);
                 SignedCms signedCms = new SignedCms(contentInfo, true);
@@ -462,10 +462,10 @@ namespace SignVideo
                 //Abrir el fichero original
                 dataFS = new FileStream(strPathFileToSign, FileMode.Open, FileAccess.Read);
                 //Asigno memoria.
-                int lenPdf = Convert.ToInt32(dataFS.Length);
-                byte[] msg = new byte[lenPdf];
+                int lenVideo = Convert.ToInt32(dataFS.Length);
+                byte[] msg = new byte[lenVideo];
                 //Paso el fichero al buffer
-                dataFS.Read(msg, 0, lenPdf);
+                dataFS.Read(msg, 0, lenVideo);
                 //Firmo
                 byte[] signBuffer = SignMsgSC(strTsaUrl, strTsaUsr, strTsaPass, msg, x509client, true);
                 //Abrir el fichero destino de la firma
@@ -609,12 +609,12 @@ namespace SignVideo
                 //Abrir el fichero de la primera firma
                 dataSigFS = new FileStream(strFileNameFirstSign, FileMode.Open, FileAccess.Read);
 
-                int lenPdf = Convert.ToInt32(dataFS.Length);
+                int lenVideo = Convert.ToInt32(dataFS.Length);
                 int lenSignature = Convert.ToInt32(dataSigFS.Length);
-                byte[] msg = new byte[lenPdf + lenSignature];
+                byte[] msg = new byte[lenVideo + lenSignature];
                 //Paso los ficheros al buffer
-                dataFS.Read(msg, 0, lenPdf);
-                dataSigFS.Read(msg, lenPdf, lenSignature);
+                dataFS.Read(msg, 0, lenVideo);
+                dataSigFS.Read(msg, lenVideo, lenSignature);
 
                 byte[] signBuffer = SignMsgSC(strTsaUrl, strTsaUsr, strTsaPass, msg, x509client, true);
                 //Abrir el fichero destino de la firma
@@ -685,10 +685,10 @@ namespace SignVideo
 
 		//Source structur
 		CmsSignedData m_cms = new CmsSignedData(signedCms.Encode());
-		SignerInformationStore m_signerss = m_cms.GetSignerInfos();
+		SignerInformationStore m_signers = m_cms.GetSignerInfos();
 		SignerInformation m_signer = null;
 		// Assuming there's only one signer ...
-		foreach (SignerInformation m_s in m_signerss.GetSigners())
+		foreach (SignerInformation m_s in m_signers.GetSigners())
 		{
 			// Only the first signer is kept; the CMS built above always has exactly one.
 			m_signer = m_s;

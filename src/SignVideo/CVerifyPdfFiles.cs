@@ -27,10 +27,10 @@ namespace SignVideo
 			rootStore.Open(OpenFlags.ReadOnly);
 			X509Certificate2Collection rootcertificates = rootStore.Certificates;
 			rootStore.Close();
-			X509Store process = new X509Store( StoreName.CertificateAuthority, StoreLocation.CurrentUser);
-			process.Open(OpenFlags.ReadOnly);
-			X509Certificate2Collection certificates = process.Certificates;
-			process.Close();
+			X509Store caStore = new X509Store( StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+			caStore.Open(OpenFlags.ReadOnly);
+			X509Certificate2Collection certificates = caStore.Certificates;
+			caStore.Close();
 			//bouncy de los certificados de la máquiana
 			X509CertificateParser objParse=new X509CertificateParser();
 			List<Org.BouncyCastle.X509.X509Certificate> listBouncy=new List<Org.BouncyCastle.X509.X509Certificate>();
@@ -186,10 +186,10 @@ namespace SignVideo
 			rootStore.Open(OpenFlags.ReadOnly);
 			X509Certificate2Collection rootcertificates = rootStore.Certificates;
 			rootStore.Close();
-			X509Store process = new X509Store( StoreName.CertificateAuthority, StoreLocation.CurrentUser);
-			process.Open(OpenFlags.ReadOnly);
-			X509Certificate2Collection certificates = process.Certificates;
-			process.Close();
+			X509Store caStore = new X509Store( StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+			caStore.Open(OpenFlags.ReadOnly);
+			X509Certificate2Collection certificates = caStore.Certificates;
+			caStore.Close();
 			//bouncy de los certificados de la máquiana
 			X509CertificateParser objParse=new X509CertificateParser();
 			List<Org.BouncyCastle.X509.X509Certificate> listBouncy=new List<Org.BouncyCastle.X509.X509Certificate>();

@@ -21,8 +21,8 @@ namespace SignVideo
         public RetVerify VerifySignCms(string strSource, string strfileSignCms, bool bWithSara, ref string strRet)
         {
             RetVerify objRet = new RetVerify();
-            FileStream objfileR = null;
-            FileStream objfileR2 = null;
+            FileStream objfileRSign = null;
+            FileStream objfileRVideo = null;
 
 
             if (File.Exists(strSource) == false)
@@ -37,16 +37,16 @@ namespace SignVideo
             }
             try
             {
-                objfileR = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
-                Byte[] bytSign = new Byte[objfileR.Length];
-                int len = Convert.ToInt32(objfileR.Length);
-                objfileR.Read(bytSign, 0, len);
+                objfileRSign = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
+                Byte[] bytSign = new Byte[objfileRSign.Length];
+                int len = Convert.ToInt32(objfileRSign.Length);
+                objfileRSign.Read(bytSign, 0, len);
 
-                objfileR2 = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                int len2 = Convert.ToInt32(objfileR2.Length);
-                Byte[] bytVideo = new Byte[len2];
+                objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
+                int lenVideo = Convert.ToInt32(objfileRVideo.Length);
+                Byte[] bytVideo = new Byte[lenVideo];
 
-                objfileR2.Read(bytVideo, 0, len2);
+                objfileRVideo.Read(bytVideo, 0, lenVideo);
                 strRet = "INFORME DE: " + Path.GetFileName(strSource) + "\r\n\r\n";
                 objRet = VerifySign(bytVideo, bytSign, bWithSara, ref strRet);
 
@@ -58,13 +58,13 @@ namespace SignVideo
             }
             finally
             {
-                if (objfileR2 != null)
+                if (objfileRVideo != null)
                 {
-                    objfileR2.Close();
+                    objfileRVideo.Close();
                 }
-                if (objfileR != null)
+                if (objfileRSign != null)
                 {
-                    objfileR.Close();
+                    objfileRSign.Close();
                 }
             }
             alzheimer();
@@ -76,12 +76,12 @@ namespace SignVideo
 
             RetVerify[] objRet = new RetVerify[2];
 
-            FileStream objfileR2 = null;
-            int len2 = 0;
-            FileStream objfileR = null;
+            FileStream objfileRVideo = null;
+            int lenVideo = 0;
+            FileStream objfileRLastSign = null;
 
             //PRIMERA FIRMA
-            FileStream objfileRFirst = null;
+            FileStream objfileRFirstSign = null;
             int lenFirst = 0;
 
 
@@ -97,16 +97,16 @@ namespace SignVideo
             }
             try
             {
-                objfileR2 = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                len2 = Convert.ToInt32(objfileR2.Length);
-                Byte[] bytVideo = new Byte[len2];
+                objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
+                lenVideo = Convert.ToInt32(objfileRVideo.Length);
+                Byte[] bytVideo = new Byte[lenVideo];
 
-                objfileR2.Read(bytVideo, 0, len2);
+                objfileRVideo.Read(bytVideo, 0, lenVideo);
 
-                objfileRFirst = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
-                Byte[] bytFirstSign = new Byte[objfileRFirst.Length];
-                lenFirst = Convert.ToInt32(objfileRFirst.Length);
-                objfileRFirst.Read(bytFirstSign, 0, lenFirst);
+                objfileRFirstSign = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
+                Byte[] bytFirstSign = new Byte[objfileRFirstSign.Length];
+                lenFirst = Convert.ToInt32(objfileRFirstSign.Length);
+                objfileRFirstSign.Read(bytFirstSign, 0, lenFirst);
                 strRet = "INFORME DE: " + Path.GetFileName(strSource) + "\r\n\r\n";
                 objRet[0] = VerifySign(bytVideo, bytFirstSign, bWithSara, ref strRet);
 
@@ -118,16 +118,16 @@ namespace SignVideo
             }
             finally
             {
-                if (objfileR2 != null)
+                if (objfileRVideo != null)
                 {
-                    objfileR2.Close();
-                    objfileR2 = null;
+                    objfileRVideo.Close();
+                    objfileRVideo = null;
                 }
 
-                if (objfileRFirst != null)
+                if (objfileRFirstSign != null)
                 {
-                    objfileRFirst.Close();
-                    objfileRFirst = null;
+                    objfileRFirstSign.Close();
+                    objfileRFirstSign = null;
                 }
             }
             alzheimer();
@@ -136,16 +136,16 @@ namespace SignVideo
             {
                 try
                 {
-                    objfileR = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
-                    Byte[] bytSign = new Byte[objfileR.Length];
-                    int len = Convert.ToInt32(objfileR.Length);
-                    objfileR.Read(bytSign, 0, len);
+                    objfileRLastSign = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
+                    Byte[] bytSign = new Byte[objfileRLastSign.Length];
+                    int len = Convert.ToInt32(objfileRLastSign.Length);
+                    objfileRLastSign.Read(bytSign, 0, len);
 
-                    Byte[] bytVideoAndSign = new Byte[len2 + lenFirst];
-                    objfileR2 = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                    objfileR2.Read(bytVideoAndSign, 0, len2);
-                    objfileRFirst = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
-                    objfileRFirst.Read(bytVideoAndSign, len2, lenFirst);
+                    Byte[] bytVideoAndSign = new Byte[lenVideo + lenFirst];
+                    objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
+                    objfileRVideo.Read(bytVideoAndSign, 0, lenVideo);
+                    objfileRFirstSign = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
+                    objfileRFirstSign.Read(bytVideoAndSign, lenVideo, lenFirst);
                     strRet = strRet + "\r\n\r\n";
                     objRet[1] = VerifySign(bytVideoAndSign, bytSign, bWithSara, ref strRet);
 
@@ -157,17 +157,17 @@ namespace SignVideo
                 }
                 finally
                 {
-                    if (objfileR2 != null)
+                    if (objfileRVideo != null)
                     {
-                        objfileR2.Close();
+                        objfileRVideo.Close();
                     }
-                    if (objfileRFirst != null)
+                    if (objfileRFirstSign != null)
                     {
-                        objfileRFirst.Close();
+                        objfileRFirstSign.Close();
                     }
-                    if (objfileR != null)
+                    if (objfileRLastSign != null)
                     {
-                        objfileR.Close();
+                        objfileRLastSign.Close();
                     }
                 }
             }
@@ -179,9 +179,9 @@ namespace SignVideo
         public RetVerify VerifySecondSignCms(string strSource, string strFileFirstSignCms, string strfileSignCms, bool bWithSara, ref string strRet)
         {
             RetVerify objRet = new RetVerify();
-            FileStream objfileR = null;
-            FileStream objfileR2 = null;
-            FileStream objfileR3 = null;
+            FileStream objfileRLastSign = null;
+            FileStream objfileRVideo = null;
+            FileStream objfileRFirstSign = null;
 
 
             if (File.Exists(strSource) == false)
@@ -196,19 +196,19 @@ namespace SignVideo
             }
             try
             {
-                objfileR = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
-                Byte[] bytSign = new Byte[objfileR.Length];
-                int len = Convert.ToInt32(objfileR.Length);
-                objfileR.Read(bytSign, 0, len);
+                objfileRLastSign = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
+                Byte[] bytSign = new Byte[objfileRLastSign.Length];
+                int len = Convert.ToInt32(objfileRLastSign.Length);
+                objfileRLastSign.Read(bytSign, 0, len);
 
 
-                objfileR3 = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
-                int len3 = Convert.ToInt32(objfileR3.Length);
-                objfileR2 = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                int len2 = Convert.ToInt32(objfileR2.Length);
-                Byte[] bytVideoAndSign = new Byte[len2 + len3];
-                objfileR2.Read(bytVideoAndSign, 0, len2);
-                objfileR3.Read(bytVideoAndSign, len2, len3);
+                objfileRFirstSign = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
+                int lenFirst = Convert.ToInt32(objfileRFirstSign.Length);
+                objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
+                int lenVideo = Convert.ToInt32(objfileRVideo.Length);
+                Byte[] bytVideoAndSign = new Byte[lenVideo + lenFirst];
+                objfileRVideo.Read(bytVideoAndSign, 0, lenVideo);
+                objfileRFirstSign.Read(bytVideoAndSign, lenVideo, lenFirst);
                 strRet = strRet + "\r\n\r\n";
                 objRet = VerifySign(bytVideoAndSign, bytSign, bWithSara, ref strRet);
 
@@ -220,17 +220,17 @@ namespace SignVideo
             }
             finally
             {
-                if (objfileR2 != null)
+                if (objfileRVideo != null)
                 {
-                    objfileR2.Close();
+                    objfileRVideo.Close();
                 }
-                if (objfileR3 != null)
+                if (objfileRFirstSign != null)
                 {
-                    objfileR3.Close();
+                    objfileRFirstSign.Close();
                 }
-                if (objfileR != null)
+                if (objfileRLastSign != null)
                 {
-                    objfileR.Close();
+                    objfileRLastSign.Close();
                 }
             }
             alzheimer();
@@ -369,8 +369,8 @@ namespace SignVideo
         public RetVerify VerifySignOCSPCms(string strSource, string strfileSignCms, string strOcspUrl, bool bWithSara, ref string strRet)
         {
             RetVerify objRet = new RetVerify();
-            FileStream objfileR = null;
-            FileStream objfileR2 = null;
+            FileStream objfileRSign = null;
+            FileStream objfileRVideo = null;
             string pathDir = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             string strFilePathTrustedListp7c = pathDir + @"\TrustList.dat";
 
@@ -391,15 +391,15 @@ namespace SignVideo
             }
             try
             {
-                objfileR = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
-                Byte[] bytSign = new Byte[objfileR.Length];
-                objfileR.Read(bytSign, 0, Convert.ToInt32(objfileR.Length));
+                objfileRSign = new FileStream(strfileSignCms, FileMode.Open, FileAccess.Read);
+                Byte[] bytSign = new Byte[objfileRSign.Length];
+                objfileRSign.Read(bytSign, 0, Convert.ToInt32(objfileRSign.Length));
 
-                objfileR2 = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                int len2 = Convert.ToInt32(objfileR2.Length);
-                Byte[] bytVideo = new Byte[len2];
+                objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
+                int lenVideo = Convert.ToInt32(objfileRVideo.Length);
+                Byte[] bytVideo = new Byte[lenVideo];
 
-                objfileR2.Read(bytVideo, 0, len2);
+                objfileRVideo.Read(bytVideo, 0, lenVideo);
                 strRet = "INFORME DE: " + Path.GetFileName(strSource) + "\r\n\r\n";
                 objRet = VerifySignOCSP(bytVideo, bytSign, strOcspUrl, bWithSara, ref strRet);
 
@@ -411,13 +411,13 @@ namespace SignVideo
             }
             finally
             {
-                if (objfileR2 != null)
+                if (objfileRVideo != null)
                 {
-                    objfileR2.Close();
+                    objfileRVideo.Close();
                 }
-                if (objfileR != null)
+                if (objfileRSign != null)
                 {
-                    objfileR.Close();
+                    objfileRSign.Close();
                 }
             }
             alzheimer();
@@ -429,7 +429,7 @@ namespace SignVideo
             RetVerify[] objRet = new RetVerify[2];
 
             FileStream objfileRVideo = null;
-            int len2 = 0;
+            int lenVideo = 0;
             FileStream objfileRLastSign = null;
             Byte[] bytVideoContent;
 
@@ -462,10 +462,10 @@ namespace SignVideo
                 objfileRFirstSign.Read(bytFirstSign, 0, lenFirst);
 
                 objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                len2 = Convert.ToInt32(objfileRVideo.Length);
-                bytVideoContent = new Byte[len2];
+                lenVideo = Convert.ToInt32(objfileRVideo.Length);
+                bytVideoContent = new Byte[lenVideo];
 
-                objfileRVideo.Read(bytVideoContent, 0, len2);
+                objfileRVideo.Read(bytVideoContent, 0, lenVideo);
                 strRet = "INFORME DE: " + Path.GetFileName(strSource) + "\r\n\r\n";
                 objRet[0] = VerifySignOCSP(bytVideoContent, bytFirstSign, strOcspUrl, bWithSara, ref strRet);
 
@@ -500,11 +500,11 @@ namespace SignVideo
                     int len = Convert.ToInt32(objfileRLastSign.Length);
                     objfileRLastSign.Read(bytSign, 0, len);
 
-                    Byte[] bytVideoAndSign = new Byte[len2 + lenFirst];
+                    Byte[] bytVideoAndSign = new Byte[lenVideo + lenFirst];
                     objfileRVideo = new FileStream(strSource, FileMode.Open, FileAccess.Read);
-                    objfileRVideo.Read(bytVideoAndSign, 0, len2);
+                    objfileRVideo.Read(bytVideoAndSign, 0, lenVideo);
                     objfileRFirstSign = new FileStream(strFileFirstSignCms, FileMode.Open, FileAccess.Read);
-                    objfileRFirstSign.Read(bytVideoAndSign, len2, lenFirst);
+                    objfileRFirstSign.Read(bytVideoAndSign, lenVideo, lenFirst);
                     strRet = strRet + "\r\n\r\n";
                     objRet[1] = VerifySignOCSP(bytVideoAndSign, bytSign, strOcspUrl, bWithSara, ref strRet);
 

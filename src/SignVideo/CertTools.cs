@@ -14,10 +14,10 @@ namespace SignVideo
     {
         public Org.BouncyCastle.X509.X509Certificate GetSubordinatedCert(Org.BouncyCastle.X509.X509Certificate Cert)
         {
-            X509Store Fichero = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            Fichero.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection CertsFichero = new X509Certificate2Collection(Fichero.Certificates);
-            Fichero.Close();
+            X509Store Raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            Raiz.Open(OpenFlags.ReadOnly);
+            X509Certificate2Collection CertsRaiz = new X509Certificate2Collection(Raiz.Certificates);
+            Raiz.Close();
 
             X509Store SubOrdinado = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
             SubOrdinado.Open(OpenFlags.ReadOnly);
@@ -49,18 +49,18 @@ namespace SignVideo
                 if (StrIssuerSubor[0] == "") { strIssuer = StrIssuerSubor[1]; }
 
                 // The subordinate CA is the issuer; it is returned once its own root is trusted.
-                foreach (X509Certificate2 cert in CertsFichero)
+                foreach (X509Certificate2 cert in CertsRaiz)
                 {
-                    Org.BouncyCastle.X509.X509Certificate CertTek = CertificateParser.ReadCertificate(cert.GetRawCertData());
-                    if (CertTek.SubjectDN.ToString().Contains(strIssuer)) { return CertEmisor; }
+                    Org.BouncyCastle.X509.X509Certificate CertRaiz = CertificateParser.ReadCertificate(cert.GetRawCertData());
+                    if (CertRaiz.SubjectDN.ToString().Contains(strIssuer)) { return CertEmisor; }
                 }
             }
             else//No estamos con un ceritificado subordinado
             {
-                foreach (X509Certificate2 cert in CertsFichero)
+                foreach (X509Certificate2 cert in CertsRaiz)
                 {
-                    Org.BouncyCastle.X509.X509Certificate CertTek = CertificateParser.ReadCertificate(cert.GetRawCertData());
-                    if (CertTek.SubjectDN.ToString().Contains(strIssuer)) { return CertTek; }
+                    Org.BouncyCastle.X509.X509Certificate CertRaiz = CertificateParser.ReadCertificate(cert.GetRawCertData());
+                    if (CertRaiz.SubjectDN.ToString().Contains(strIssuer)) { return CertRaiz; }
                 }
             }
 

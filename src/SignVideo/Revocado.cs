@@ -33,7 +33,7 @@ namespace SignVideo
         /// request (its nonce, if it carries one), is current and lists this certificate; every other
         /// outcome gives Invalid. Network and parse errors are not caught here and reach the caller.
         /// </summary>
-        public OCSPStatus OCSP_validation(Org.BouncyCastle.X509.X509Certificate X509ClientCert, string srtUrlOcsp, out string respMsg)
+        public OCSPStatus OCSP_validation(Org.BouncyCastle.X509.X509Certificate X509ClientCert, string strUrlOcsp, out string respMsg)
         {
 
             // The certificate from GetSubordinatedCert is used as the issuer, both to build the
@@ -42,7 +42,7 @@ namespace SignVideo
             Org.BouncyCastle.X509.X509Certificate X509SubOClientCert = new CertTools().GetSubordinatedCert(X509ClientCert);
             if (X509SubOClientCert == null)
             {
-                respMsg = "Validación OCSP (" + srtUrlOcsp + "): No se encuentra el certificado del emisor";
+                respMsg = "Validación OCSP (" + strUrlOcsp + "): No se encuentra el certificado del emisor";
                 return OCSPStatus.Invalid;
             }
 
@@ -62,7 +62,7 @@ namespace SignVideo
 
             // Post data 
             byte[] binaryOcspReq = req.GetEncoded();
-            System.Net.HttpWebRequest httpConn = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(srtUrlOcsp);
+            System.Net.HttpWebRequest httpConn = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(strUrlOcsp);
 
             httpConn.Method = System.Net.WebRequestMethods.Http.Post;
             // OCSP over HTTP POST sends the DER request with this content type.
@@ -100,7 +100,7 @@ namespace SignVideo
                 // signed Good never counts.
                 if (!IsResponseSignatureValid(basicResp, X509SubOClientCert))
                 {
-                    respMsg = "Validación OCSP (" + srtUrlOcsp + "): La firma de la respuesta OCSP no es válida";
+                    respMsg = "Validación OCSP (" + strUrlOcsp + "): La firma de la respuesta OCSP no es válida";
                     return OCSPStatus.Invalid;
                 }
 
@@ -108,7 +108,7 @@ namespace SignVideo
                 Org.BouncyCastle.Asn1.Asn1OctetString respNonce = basicResp.GetExtensionValue(Org.BouncyCastle.Asn1.Ocsp.OcspObjectIdentifiers.PkixOcspNonce);
                 if (respNonce != null && !Org.BouncyCastle.Utilities.Arrays.AreEqual(respNonce.GetOctets(), new Org.BouncyCastle.Asn1.DerOctetString(bytNonce).GetEncoded()))
                 {
-                    respMsg = "Validación OCSP (" + srtUrlOcsp + "): La respuesta OCSP no corresponde a la petición";
+                    respMsg = "Validación OCSP (" + strUrlOcsp + "): La respuesta OCSP no corresponde a la petición";
                     return OCSPStatus.Invalid;
                 }
 
@@ -124,13 +124,13 @@ namespace SignVideo
                         // An entry not yet valid or past its next update is stale, with five minutes of clock skew.
                         if (singleResp.ThisUpdate > DateTime.UtcNow.AddMinutes(5) || (singleResp.NextUpdate != null && singleResp.NextUpdate.Value < DateTime.UtcNow.AddMinutes(-5)))
                         {
-                            respMsg = "Validación OCSP (" + srtUrlOcsp + "): La respuesta OCSP no está vigente";
+                            respMsg = "Validación OCSP (" + strUrlOcsp + "): La respuesta OCSP no está vigente";
                             return OCSPStatus.Invalid;
                         }
                         object evalCert = singleResp.GetCertStatus();
                         if (evalCert == Org.BouncyCastle.Ocsp.CertificateStatus.Good)
                         {
-                            respMsg = "Validación OCSP (" + srtUrlOcsp + "): El certificado es válido";
+                            respMsg = "Validación OCSP (" + strUrlOcsp + "): El certificado es válido";
                             return OCSPStatus.Good;
                         }
                         else
@@ -138,11 +138,11 @@ namespace SignVideo
                             if (evalCert is Org.BouncyCastle.Ocsp.RevokedStatus)
                             {
                                 respMsg =
-                                    "Validación OCSP (" + srtUrlOcsp + "): El certificado ha sido revocado";
+                                    "Validación OCSP (" + strUrlOcsp + "): El certificado ha sido revocado";
                                 return OCSPStatus.Revoked;
                             }
                             respMsg =
-                                "Validación OCSP (" + srtUrlOcsp + "): El estado del certificado desconocido";
+                                "Validación OCSP (" + strUrlOcsp + "): El estado del certificado desconocido";
                             return OCSPStatus.Unknown;
                         }
                     }
