@@ -47,7 +47,7 @@ namespace SignVideo
             // writing a center footer
 
             cb.BeginText();
-            cb.SetFontAndSize(helv, 12);
+            cb.SetFontAndSize(helv, textSize);
             // x = 30 is the centre point of the text, not the page centre.
             cb.ShowTextAligned(PdfContentByte.ALIGN_CENTER, text, 30 , textBase, 0);
             cb.EndText();
